@@ -13,10 +13,12 @@ namespace FIOSender
     [ComVisible(true)]
     public class IBFMainLib
     {
-        private const string cUrlFioAPIImport = "https://fioapi.fio.cz/v1/rest/import/";
-        private const string cUrlFioAPIPeriods = "https://fioapi.fio.cz/v1/rest/periods/";
-        private const string cUrlFioAPILast = "https://fioapi.fio.cz/v1/rest/last/";
-        private const string cUrlFioAPISetLastDate = "https://fioapi.fio.cz/v1/rest/set-last-date/";
+        // The base address comes from the FIOAPI_URL environment variable when it is set.
+        private static readonly string cUrlFioAPI = Environment.GetEnvironmentVariable("FIOAPI_URL") ?? "https://fioapi.fio.cz/v1/rest/";
+        private static readonly string cUrlFioAPIImport = cUrlFioAPI + "import/";
+        private static readonly string cUrlFioAPIPeriods = cUrlFioAPI + "periods/";
+        private static readonly string cUrlFioAPILast = cUrlFioAPI + "last/";
+        private static readonly string cUrlFioAPISetLastDate = cUrlFioAPI + "set-last-date/";
         private const string cOddMsg = "||";
 
         private string GetDateAsText(DateTime date)

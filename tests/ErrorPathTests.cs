@@ -1,0 +1,32 @@
+using System.Net;
+using System.Net.Sockets;
+using FIOSender;
+using Xunit;
+
+namespace FIOSender.Tests
+{
+    public class ErrorPathTests
+    {
+        [Fact]
+        public void SendPostWithMissingFileReturnsCzechMessage()
+        {
+            string response, statusCode;
+            Assert.False(new IBFMainLib().SendPost("no-such-orders.xml", "xml", "t", out response, out statusCode));
+            Assert.Equal("Soubor s příkazem k úhradě nebyl nalezen", response);
+            Assert.Equal(string.Empty, statusCode);
+        }
+
+        [Fact]
+        public void SendGetAddressWithNothingListeningFails()
+        {
+            var probe = new TcpListener(IPAddress.Loopback, 0);
+            probe.Start();
+            int port = ((IPEndPoint)probe.LocalEndpoint).Port;
+            probe.Stop();
+            string response, statusCode;
+            Assert.False(new IBFMainLib().SendGetAddress("http://127.0.0.1:" + port + "/", out response, out statusCode));
+            Assert.Equal(string.Empty, statusCode);
+            Assert.NotEmpty(response);
+        }
+    }
+}
