@@ -5,6 +5,7 @@ using Xunit;
 
 namespace FIOSender.Tests
 {
+    [Collection("Fio")]
     public class ErrorPathTests
     {
         [Fact]
