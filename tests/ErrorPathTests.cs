@@ -1,5 +1,3 @@
-using System.Net;
-using System.Net.Sockets;
 using FIOSender;
 using Xunit;
 
@@ -20,12 +18,8 @@ namespace FIOSender.Tests
         [Fact]
         public void SendGetAddressWithNothingListeningFails()
         {
-            var probe = new TcpListener(IPAddress.Loopback, 0);
-            probe.Start();
-            int port = ((IPEndPoint)probe.LocalEndpoint).Port;
-            probe.Stop();
             string response, statusCode;
-            Assert.False(new IBFMainLib().SendGetAddress("http://127.0.0.1:" + port + "/", out response, out statusCode));
+            Assert.False(new IBFMainLib().SendGetAddress("http://127.0.0.1:" + FioApiFixture.FreePort() + "/", out response, out statusCode));
             Assert.Equal(string.Empty, statusCode);
             Assert.NotEmpty(response);
         }

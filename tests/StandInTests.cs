@@ -16,13 +16,19 @@ namespace FIOSender.Tests
 
         public FioApiFixture()
         {
-            var probe = new TcpListener(IPAddress.Loopback, 0);
-            probe.Start();
-            var prefix = "http://127.0.0.1:" + ((IPEndPoint)probe.LocalEndpoint).Port + "/v1/rest/";
-            probe.Stop();
+            var prefix = "http://127.0.0.1:" + FreePort() + "/v1/rest/";
             Server = new FioApiServer(prefix, new[] { "post", "rejected", "period", "last" });
             Server.Start();
             Environment.SetEnvironmentVariable("FIOAPI_URL", prefix);
+        }
+
+        public static int FreePort()
+        {
+            var probe = new TcpListener(IPAddress.Loopback, 0);
+            probe.Start();
+            int port = ((IPEndPoint)probe.LocalEndpoint).Port;
+            probe.Stop();
+            return port;
         }
 
         public void Dispose()
