@@ -155,11 +155,12 @@ namespace FIOSender
                 reply.LoadXml(Encoding.UTF8.GetString(responseArray));
                 // Zapis vysledku
                 var nodes = reply.SelectNodes("responseImport/result");
+                if (nodes.Count == 0)
+                    throw new XmlException("The reply has no responseImport/result element.");
                 // The response is an INI-like text with sections [result], an optional
                 // [ordersDetails], and [responseImport]. Callers that parse it depend on these
                 // headers and on the key=value lines with CRLF endings.
                 resultText.Append("[result]\r\n");
-                // An empty nodes list, when the reply has no responseImport/result, throws here.
                 AddNodeResultToSb(nodes, "errorCode", resultText);
                 AddNodeResultToSb(nodes, "idInstruction", resultText);
                 AddNodeResultToSb(nodes, "status", resultText);
@@ -194,6 +195,8 @@ namespace FIOSender
                         statusCode = Convert.ToString(((int) webResponse.StatusCode));
                     }
                 }
+                if (exception.Response != null)
+                    exception.Response.Close();
                 // The inner exception usually carries the more specific cause, such as a TLS or
                 // socket error, so it is preferred.
                 if (exception.InnerException != null)
@@ -201,6 +204,16 @@ namespace FIOSender
                 else
                     response = exception.Message.ToString();
                 return false;
+            }
+            catch (XmlException exception)
+            {
+                // A reply that is not XML, or has no result, is reported like a failed request.
+                response = exception.Message;
+                return false;
+            }
+            finally
+            {
+                client.Dispose();
             }
         }
 
@@ -236,11 +249,17 @@ namespace FIOSender
                         statusCode = Convert.ToString(((int)webResponse.StatusCode));
                     }
                 }
+                if (exception.Response != null)
+                    exception.Response.Close();
                 if (exception.InnerException != null)
                     response = exception.InnerException.Message.ToString();
                 else
                     response = exception.Message.ToString();
                 return false;
+            }
+            finally
+            {
+                client.Dispose();
             }
         }
 
@@ -279,11 +298,17 @@ namespace FIOSender
                         statusCode = Convert.ToString(((int)webResponse.StatusCode));
                     }
                 }
+                if (exception.Response != null)
+                    exception.Response.Close();
                 if (exception.InnerException != null)
                     response = exception.InnerException.Message.ToString();
                 else
                     response = exception.Message.ToString();
                 return false;
+            }
+            finally
+            {
+                client.Dispose();
             }
         }
 
