@@ -19,7 +19,7 @@ namespace FIOSender
         private static readonly string cUrlFioAPIPeriods = cUrlFioAPI + "periods/";
         private static readonly string cUrlFioAPILast = cUrlFioAPI + "last/";
         private static readonly string cUrlFioAPISetLastDate = cUrlFioAPI + "set-last-date/";
-        private const string cOddMsg = "||";
+        private const string cMsgSeparator = "||";
 
         private string GetDateAsText(DateTime date)
         {
@@ -52,7 +52,7 @@ namespace FIOSender
                 {
                     if (msg.Name == nodeName)
                     {
-                        msgs += msg.InnerText + cOddMsg;
+                        msgs += msg.InnerText + cMsgSeparator;
                     }
                 }
                 if (msgs.Length > 0)
@@ -81,7 +81,7 @@ namespace FIOSender
                     // error.
                     if (msg.Attributes != null && (msg.Attributes["errorCode"] != null && !msg.Attributes["errorCode"].Value.Equals("0")))
                     {
-                        nodeMessages += msg.InnerText + cOddMsg;
+                        nodeMessages += msg.InnerText + cMsgSeparator;
                     }
                 }
                 else
