@@ -200,9 +200,9 @@ namespace FIOSender
                 // The inner exception usually carries the more specific cause, such as a TLS or
                 // socket error, so it is preferred.
                 if (exception.InnerException != null)
-                    response = exception.InnerException.Message.ToString();
+                    response = exception.InnerException.Message;
                 else
-                    response = exception.Message.ToString();
+                    response = exception.Message;
                 return false;
             }
             catch (XmlException exception)
@@ -252,9 +252,9 @@ namespace FIOSender
                 if (exception.Response != null)
                     exception.Response.Close();
                 if (exception.InnerException != null)
-                    response = exception.InnerException.Message.ToString();
+                    response = exception.InnerException.Message;
                 else
-                    response = exception.Message.ToString();
+                    response = exception.Message;
                 return false;
             }
             finally
@@ -301,9 +301,9 @@ namespace FIOSender
                 if (exception.Response != null)
                     exception.Response.Close();
                 if (exception.InnerException != null)
-                    response = exception.InnerException.Message.ToString();
+                    response = exception.InnerException.Message;
                 else
-                    response = exception.Message.ToString();
+                    response = exception.Message;
                 return false;
             }
             finally
