@@ -322,10 +322,6 @@ namespace FIOSender
         /// <returns>bool</returns>
         public bool SendGetLast(string fileFormat, string token, out string response, out string statusCode)
         {
-            response = string.Empty;
-            statusCode = string.Empty;
-            // The initial assignments are overwritten by SendGetAddress. They are there because
-            // the parameters are out parameters.
             return SendGetAddress(cUrlFioAPILast + token + "/transactions." + fileFormat, out response, out statusCode);
         }
 
@@ -339,8 +335,6 @@ namespace FIOSender
         /// <returns>bool</returns>
         public bool SendGetSetLastDate(DateTime lastDate, string token, out string response, out string statusCode)
         {
-            response = string.Empty;
-            statusCode = string.Empty;
             // The trailing slash is part of the request path built here.
             return SendGetAddress(cUrlFioAPISetLastDate + token + "/" + GetDateAsText(lastDate) + "/", out response, out statusCode);
         }
